@@ -12,7 +12,6 @@ using netDxf.Entities;
 using netDxf.Objects;
 using netDxf.Collections;
 using netDxf.Tables;
-using netDxf.Units;
 
 
 using NLog;
@@ -52,6 +51,7 @@ namespace DxfImport
 
 			if (dxfDoc == null)
 			{
+				logger.Error("Error during dxf import: {0} is no readable dxf file", filename);
 				IsImportSuccess = false;
 				return;
 			}

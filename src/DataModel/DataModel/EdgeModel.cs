@@ -1,0 +1,8 @@
+namespace DataModel
+{
+	public class EdgeModel
+	{
+		public NodeModel StartNode;
+		public NodeModel EndNode;
+	}
+}

@@ -1,0 +1,8 @@
+namespace DataModel
+{
+	public class NodeModel
+	{
+		public double X;
+		public double Y;
+	}
+}
