@@ -33,21 +33,18 @@ namespace netDxf
 		// returns the header's $ACADVER value, or null where there is none or the file is a binary DXF
 		public static string CheckDxfFileVersion(string file, out bool isBinary)
 		{
-			string[] lines = File.ReadAllLines(file);
-			isBinary = lines.Length > 0 && lines[0].StartsWith("AutoCAD Binary DXF");
-			int index = Array.FindIndex(lines, line => line.Trim() == "$ACADVER");
-			return isBinary || index < 0 ? null : lines.ElementAtOrDefault(index + 2)?.Trim();
+			return Version(File.ReadAllLines(file), out isBinary);
 		}
 
 		public static DxfDocument Load(string file)
 		{
-			if (CheckDxfFileVersion(file, out _) == null)
+			string[] lines = File.ReadAllLines(file);
+			if (Version(lines, out _) == null)
 			{
 				return null;
 			}
 
 			// group code and value pairs, one record from each group 0 to the next
-			string[] lines = File.ReadAllLines(file);
 			var records = new List<List<(int Code, string Value)>>();
 			for (int i = 0; i + 1 < lines.Length; i += 2)
 			{
@@ -96,6 +93,13 @@ namespace netDxf
 				}
 			}
 			return document;
+		}
+
+		private static string Version(string[] lines, out bool isBinary)
+		{
+			isBinary = lines.Length > 0 && lines[0].StartsWith("AutoCAD Binary DXF");
+			int index = Array.FindIndex(lines, line => line.Trim() == "$ACADVER");
+			return isBinary || index < 0 ? null : lines.ElementAtOrDefault(index + 2)?.Trim();
 		}
 
 		private Layer LayerNamed(string name)
