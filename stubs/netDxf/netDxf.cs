@@ -1,5 +1,6 @@
 // Stand-in for the netDxf library, which no package registry here serves. It holds only the members
 // that DxfImporter uses, and reads ASCII DXF files: layers, layouts, blocks, points and lines.
+// Points and Lines hold the entities of the active layout, which is model space after Load.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,12 +24,14 @@ namespace netDxf
 
 	public class DxfDocument
 	{
-		public List<Point> Points = new List<Point>();
-		public List<Line> Lines = new List<Line>();
+		private List<Point> points = new List<Point>();
+		private List<Line> lines = new List<Line>();
+		public IEnumerable<Point> Points => points.Where(point => point.LayoutName == ActiveLayout);
+		public IEnumerable<Line> Lines => lines.Where(line => line.LayoutName == ActiveLayout);
 		public ObjectCollection<Block> Blocks = new ObjectCollection<Block>();
 		public ObjectCollection<Layer> Layers = new ObjectCollection<Layer>();
 		public ObjectCollection<Layout> Layouts = new ObjectCollection<Layout>();
-		public string ActiveLayout;
+		public string ActiveLayout = Layout.ModelSpaceName;
 
 		// returns the header's $ACADVER value, or null where there is none or the file is a binary DXF
 		public static string CheckDxfFileVersion(string file, out bool isBinary)
@@ -84,12 +87,13 @@ namespace netDxf
 						? new Point { Position = Position(record, 10) }
 						: new Line { StartPoint = Position(record, 10), EndPoint = Position(record, 11) };
 					entity.Layer = document.LayerNamed(Value(record, 8));
+					entity.LayoutName = Value(record, 410) ?? Layout.ModelSpaceName;
 					if (block != null)
 						block.Entities.Add(entity);
 					else if (entity is Point point)
-						document.Points.Add(point);
+						document.points.Add(point);
 					else
-						document.Lines.Add((Line)entity);
+						document.lines.Add((Line)entity);
 				}
 			}
 			return document;
@@ -159,6 +163,7 @@ namespace netDxf.Objects
 {
 	public class Layout
 	{
+		public const string ModelSpaceName = "Model";
 		public string Name;
 	}
 }
@@ -177,6 +182,7 @@ namespace netDxf.Entities
 	public abstract class EntityObject
 	{
 		public Layer Layer;
+		internal string LayoutName;
 	}
 
 	public class Point : EntityObject

@@ -16,8 +16,15 @@ namespace DxfReader.Tests
 	public class DxfImporterTests
 	{
 		private static readonly string Sample = Path.Combine(AppContext.BaseDirectory, "sample.dxf");
+		private const string TwoLayouts = "two-layouts.dxf";
 		private static readonly List<int> AllLayers = new List<int> { 0, 1, 2 };
 		private static readonly List<int> PipesLayer = new List<int> { 2 };
+
+		// the sample drawing without its last paper layout
+		static DxfImporterTests()
+		{
+			File.WriteAllText(Path.Combine(AppContext.BaseDirectory, TwoLayouts), File.ReadAllText(Sample).Replace("  0\nLAYOUT\n  1\nLayout2\n", ""));
+		}
 
 		public DxfImporterTests()
 		{
@@ -69,18 +76,22 @@ namespace DxfReader.Tests
 			Assert.Equal(new[] { 0, 2, 2 }, importer.LayerElementCounts.Values);
 		}
 
-		[Fact]
-		public void CountsPointsAndLinesOnAllLayersWithBlocks()
+		[Theory]
+		[InlineData("sample.dxf")]
+		[InlineData(TwoLayouts)]
+		public void CountsPointsAndLinesOnAllLayersWithBlocks(string file)
 		{
-			var importer = new DxfImporter(Sample);
+			var importer = new DxfImporter(Path.Combine(AppContext.BaseDirectory, file));
 
 			Assert.Equal(Tuple.Create(3, 4), importer.CountDxfElements(true, true, true, AllLayers));
 		}
 
-		[Fact]
-		public void ImportsMergedNodesAndEdgesMovedToCenterAndScaled()
+		[Theory]
+		[InlineData("sample.dxf")]
+		[InlineData(TwoLayouts)]
+		public void ImportsMergedNodesAndEdgesMovedToCenterAndScaled(string file)
 		{
-			new DxfImporter(Sample).LoadDxfElements(true, true, true, AllLayers, true, 2);
+			new DxfImporter(Path.Combine(AppContext.BaseDirectory, file)).LoadDxfElements(true, true, true, AllLayers, true, 2);
 
 			Assert.Equal("(30,10) (14,20) (0,0) (10,10) (14,31) (2,0) | 3-0 1-4 2-5", Imported());
 		}
@@ -91,6 +102,8 @@ namespace DxfReader.Tests
 			var importer = new DxfImporter(Sample);
 
 			Assert.Equal(Tuple.Create(1, 1), importer.CountDxfElements(false, true, true, PipesLayer));
+			Assert.Equal(Tuple.Create(0, 1), importer.CountDxfElements(false, false, true, PipesLayer));
+			Assert.Equal(Tuple.Create(1, 0), importer.CountDxfElements(false, true, false, PipesLayer));
 			importer.LoadDxfElements(false, true, true, PipesLayer, false, 2);
 
 			Assert.Equal("(24,30) (24,41) | 0-1", Imported());

@@ -136,6 +136,7 @@ namespace DxfImport
 		{
 			idLayerMap = new Dictionary<int, Layer>();
 			LayerNames = new Dictionary<int, string>();
+			LayerElementCounts = new Dictionary<int, int>();
 
 			int layerIndex = 0;
 			foreach (Layer layer in dxfDoc.Layers.Items)
@@ -180,8 +181,8 @@ namespace DxfImport
 
 		public Tuple<int, int> CountDxfElements(bool includeBlocks, bool loadPoints, bool loadLines, List<int> layerIds)
 		{
-			int nodeCount = CountPoints(includeBlocks, layerIds);
-			int edgeCount = CountLines(includeBlocks, layerIds);
+			int nodeCount = loadPoints ? CountPoints(includeBlocks, layerIds) : 0;
+			int edgeCount = loadLines ? CountLines(includeBlocks, layerIds) : 0;
 
 			return new Tuple<int, int>(nodeCount, edgeCount);
 		}
@@ -273,9 +274,11 @@ namespace DxfImport
 		{
 			// activate all layouts so entities can be handled normally, handling workaround ('object reference not set to an instance'-bug, see netDxf documentation)
 			List<Layout> layouts = dxfDoc.Layouts.Items.ToList();
-			dxfDoc.ActiveLayout = layouts[0].Name;
-			dxfDoc.ActiveLayout = layouts[1].Name;
-			dxfDoc.ActiveLayout = layouts[2].Name;
+			foreach (Layout layout in layouts)
+			{
+				dxfDoc.ActiveLayout = layout.Name;
+			}
+			dxfDoc.ActiveLayout = Layout.ModelSpaceName;
 
 			List<Layer> loadLayers = LayersFromIds(layerIds);
 
@@ -350,9 +353,11 @@ namespace DxfImport
 			int pointCount = 0;
 			// activate all layouts so entities can be handled normally, handling workaround ('object reference not set to an instance'-bug, see netDxf documentation)
 			List<Layout> layouts = dxfDoc.Layouts.Items.ToList();
-			dxfDoc.ActiveLayout = layouts[0].Name;
-			dxfDoc.ActiveLayout = layouts[1].Name;
-			dxfDoc.ActiveLayout = layouts[2].Name;
+			foreach (Layout layout in layouts)
+			{
+				dxfDoc.ActiveLayout = layout.Name;
+			}
+			dxfDoc.ActiveLayout = Layout.ModelSpaceName;
 
 			List<Layer> loadLayers = LayersFromIds(layerIds);
 
