@@ -40,7 +40,6 @@ namespace DxfImport
 			try
 			{
 				bool isBinary;
-				string text = File.ReadAllText(filename);
 				DxfDocument.CheckDxfFileVersion(filename, out isBinary);
 				dxfDoc = DxfDocument.Load(filename);
 			}
